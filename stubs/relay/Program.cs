@@ -1,7 +1,8 @@
 /*
  * Stand-in for the WSS relay that both sides of a session connect to; the program's own relay is
  * not in these sources. It listens on localhost with a self-signed certificate that it makes at
- * start and writes as PEM, pairs one creator and one joiner per room, forwards binary messages as
+ * start and writes as PEM (its subject differs each time, since Mono's cert-sync keeps one
+ * certificate per subject), pairs one creator and one joiner per room, forwards binary messages as
  * base64 and tells the other side when one leaves. Usage: Relay PORT CERTIFICATE.pem
  */
 using System;
@@ -46,7 +47,7 @@ namespace Prirofen.Relay
         public static void Main(string[] args)
         {
             using RSA key = RSA.Create(2048);
-            CertificateRequest request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            CertificateRequest request = new CertificateRequest("CN=relay stand-in " + DateTime.UtcNow.Ticks, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder(); names.AddDnsName("localhost"); request.CertificateExtensions.Add(names.Build());
             X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
             File.WriteAllText(args[1], certificate.ExportCertificatePem() + "\n");
