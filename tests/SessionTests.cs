@@ -70,6 +70,8 @@ namespace Prirofen.Support.Tests
             }
             await joiner.SendChat("Bom dia");
             Assert.Equal("Bom dia", await Take(hostChat));
+            await joiner.SendChat("Linha 1\r\nLinha 2");
+            Assert.Equal("Linha 1\r\nLinha 2", await Take(hostChat));
             await host.SendChat("Olá,\ntudo bem?");
             Assert.Equal("Olá,\ntudo bem?", await Take(joinerChat));
         }
