@@ -52,7 +52,7 @@ image.MouseWheel+=async(_,e)=>{if(!CanInput)return;short d=(short)Math.Max(-1200
 // Escape is never forwarded; unchecking the box fires its Unchecked handler, which calls Release.
 image.PreviewKeyDown+=async(_,e)=>{if(!CanInput)return;var k=e.Key==Key.System?e.SystemKey:e.Key;if(k==Key.Escape){control.IsChecked=false;e.Handled=true;return;}
 // Codes outside 0x08–0xFE are swallowed without sending anything.
-int vk=KeyInterop.VirtualKeyFromKey(k);if(vk>=0x08&&vk<=0xFE){held.Add(vk);await KeyInput(vk,false);}e.Handled=true;};
+int vk=KeyInterop.VirtualKeyFromKey(k);e.Handled=true;if(vk>=0x08&&vk<=0xFE){held.Add(vk);await KeyInput(vk,false);}};
 // An up is sent only for a key recorded in held, so after Release no lone up goes out.
 image.PreviewKeyUp+=async(_,e)=>{if(!CanInput)return;var k=e.Key==Key.System?e.SystemKey:e.Key;int vk=KeyInterop.VirtualKeyFromKey(k);if(held.Remove(vk))await KeyInput(vk,true);e.Handled=true;};
 image.LostKeyboardFocus+=async(_,__)=>await Release();Window.Deactivated+=async(_,__)=>await Release();
