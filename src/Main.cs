@@ -78,7 +78,7 @@ namespace Prirofen.Support
             {
                 try
                 {
-                    string text = Clipboard.GetText();
+                    string text = Clipboard.GetText().Replace("\r\n", "\n");
                     // Text longer than 2048 characters, or text not starting with the header line,
                     // is rejected before parsing, which bounds the work done on arbitrary
                     // clipboard content.
@@ -197,7 +197,7 @@ namespace Prirofen.Support
         private async System.Threading.Tasks.Task Start(bool receive)
         {
             if (session != null) return;
-            Uri server = null; string name = null, room = null; byte[] secret = null;
+            Uri server = null; string name = null, room = null; byte[] secret = null; Session current = null;
             try
             {
                 server = Rules.Server(Get<TextBox>("Server").Text);
@@ -207,7 +207,7 @@ namespace Prirofen.Support
                 serverForInvite = server.ToString();
                 // The final argument is always true on the inviting side, and true on the joining
                 // side only when WantControl is checked.
-                Session current = new Session(receive, name, room, secret, receive || Get<CheckBox>("WantControl").IsChecked == true);
+                current = new Session(receive, name, room, secret, receive || Get<CheckBox>("WantControl").IsChecked == true);
                 // The local secret bytes are wiped as soon as the constructor returns, before any
                 // connection attempt.
                 Array.Clear(secret, 0, secret.Length);
@@ -237,10 +237,11 @@ namespace Prirofen.Support
                 current.Ended = () => UI(delegate { if (session == current) End(); });
                 // Any exception from validation, construction or connecting lands in the catch
                 // below. It shows validation messages as they are, and End resets the buttons even
-                // if no session was stored.
+                // if no session was stored. A failure that comes after this session was ended or
+                // replaced is ignored.
                 await current.Start(server);
             }
-            catch (Exception ex) { SetStatus(ex is ArgumentException ? ex.Message : "Não foi possível conectar. Verifique o endereço WSS, o certificado, a internet e o servidor."); End(); }
+            catch (Exception ex) { if (session != current) return; SetStatus(ex is ArgumentException ? ex.Message : "Não foi possível conectar. Verifique o endereço WSS, o certificado, a internet e o servidor."); End(); }
         }
         /// <summary>
         /// Returns a Decision with nothing set when the session has changed, or when the dialog is
@@ -275,7 +276,7 @@ namespace Prirofen.Support
             panel.Children.Add(new TextBlock { Text = "PRIROFEN\nSuporte ativo", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 16, 0), VerticalAlignment = VerticalAlignment.Center });
             CheckBox pause = new CheckBox { Content = "Pausar tela", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8) };
             CheckBox allow = new CheckBox { Content = "Permitir controle", IsChecked = control, IsEnabled = control, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8) };
-            RoutedEventHandler send = async (s, e) => { try { await current.ChangePermissions(pause.IsChecked == true, allow.IsChecked == true); } catch (Exception) { SetStatus("Conexão interrompida. Gere um novo convite."); End(); } };
+            RoutedEventHandler send = async (s, e) => { try { await current.ChangePermissions(pause.IsChecked == true, allow.IsChecked == true); } catch (Exception) { if (session != current) return; SetStatus("Conexão interrompida. Gere um novo convite."); End(); } };
             pause.Checked += send; pause.Unchecked += send; allow.Checked += send; allow.Unchecked += send;
             panel.Children.Add(pause); panel.Children.Add(allow);
             Button stop = new Button { Content = "Encerrar atendimento", Style = (Style)Application.Current.FindResource("Danger") }; stop.Click += (s, e) => UserEnd(); panel.Children.Add(stop);
@@ -321,9 +322,9 @@ namespace Prirofen.Support
         }
         /// <summary>
         /// Captures the session once, so an End during the await does not change which session is
-        /// used. The line is echoed and the input cleared only after the send succeeds, and any
-        /// send failure ends the session.
+        /// used. The line is echoed and the input cleared only after the send succeeds and while
+        /// that session is still current, and a send failure ends it only then.
         /// </summary>
-        private async System.Threading.Tasks.Task SendChat() { Session current = session; if (current == null) return; string text = Get<TextBox>("ChatInput").Text.Trim(); if (text.Length == 0) return; try { await current.SendChat(text); AppendChat("Você: " + text); Get<TextBox>("ChatInput").Clear(); } catch (Exception) { End(); } }
+        private async System.Threading.Tasks.Task SendChat() { Session current = session; if (current == null) return; string text = Get<TextBox>("ChatInput").Text.Trim(); if (text.Length == 0) return; try { await current.SendChat(text); if (session != current) return; AppendChat("Você: " + text); Get<TextBox>("ChatInput").Clear(); } catch (Exception) { if (session == current) End(); } }
     }
 }
