@@ -72,7 +72,7 @@ namespace Prirofen.Support
                 // Clipboard.SetText throws ExternalException when the clipboard cannot be opened,
                 // for example while another process holds it.
                 try { Clipboard.SetText("SelveNia\nServidor: " + serverForInvite + "\nID: " + Get<TextBox>("OwnId").Text + "\nChave: " + Get<TextBox>("OwnKey").Text); SetStatus("Convite copiado. Envie apenas ao técnico de sua confiança."); }
-                catch (System.Runtime.InteropServices.ExternalException) { SetStatus("Não foi possível copiar. Tente novamente."); }
+                catch (ExternalException) { SetStatus("Não foi possível copiar. Tente novamente."); }
             };
             Get<Button>("PasteInvite").Click += (s, e) =>
             {

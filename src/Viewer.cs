@@ -25,13 +25,13 @@ public readonly Window Window; readonly Session session;readonly Image image;rea
 bool permitted,paused;int epoch;readonly HashSet<int> held=new();DateTime lastMove;
 public Viewer(Session session,bool initialControl,Action end){this.session=session;
 Window=new Window{Title="SelveNia • Tela do cliente",Width=1150,Height=800,MinWidth=700,MinHeight=480,WindowStartupLocation=WindowStartupLocation.CenterScreen};
-var g=new System.Windows.Controls.Grid();g.RowDefinitions.Add(new RowDefinition{Height=System.Windows.GridLength.Auto});g.RowDefinitions.Add(new RowDefinition());
-var bar=new DockPanel{Background=Brushes.White,Margin=new Thickness(10)};var close=new Button{Content="Encerrar",Style=(System.Windows.Style)System.Windows.Application.Current.FindResource("Danger")};
+var g=new Grid();g.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});g.RowDefinitions.Add(new RowDefinition());
+var bar=new DockPanel{Background=Brushes.White,Margin=new Thickness(10)};var close=new Button{Content="Encerrar",Style=(Style)Application.Current.FindResource("Danger")};
 close.Click+=(_,__)=>end();DockPanel.SetDock(close,Dock.Right);bar.Children.Add(close);
 control=new CheckBox{Content="Usar mouse e teclado",VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(14,0,20,0)};
 control.Unchecked+=async(_,__)=>await Release();bar.Children.Add(control);
 state=new TextBlock{Text="Recebendo a tela…",VerticalAlignment=VerticalAlignment.Center};bar.Children.Add(state);g.Children.Add(bar);
-var canvas=new Border{Background=new SolidColorBrush(Color.FromRgb(25,24,37)),Padding=new Thickness(8)};System.Windows.Controls.Grid.SetRow(canvas,1);
+var canvas=new Border{Background=new SolidColorBrush(Color.FromRgb(25,24,37)),Padding=new Thickness(8)};Grid.SetRow(canvas,1);
 image=new Image{Stretch=Stretch.Uniform,Focusable=true,ToolTip="Ative o controle e clique na imagem para usar o teclado. Esc libera as teclas."};
 canvas.Child=image;g.Children.Add(canvas);Window.Content=g;
 // A move is dropped if under 35 ms have passed since the last one sent, so at most about 28 go out
